@@ -63,6 +63,8 @@ namespace TordaRen.Service
             _logFile = Path.Combine(_logDir, "TordaRen.log");
 
             _cache = new LicenseCache(LogLine);
+            // Pipe ACLs exist on Windows alone; elsewhere CreatePipeServer falls back to a plain pipe.
+            if (!OperatingSystem.IsWindows()) return;
 
             // Pipe ACL: Everyone, Authenticated Users, Administrators, LocalSystem
             _pipeSecurity = new PipeSecurity();
