@@ -50,7 +50,12 @@ namespace TordaRen.Tests
     {
         private readonly Worker _worker = new Worker();
 
-        public Task InitializeAsync() => _worker.StartAsync(CancellationToken.None);
+        public async Task InitializeAsync()
+        {
+            await _worker.StartAsync(CancellationToken.None);
+            // The pipe opens on a pool thread after StartAsync returns: wait for a first answer.
+            await new NamedPipeClient().CallAsync(new Request { op = "ping" }, 10000);
+        }
 
         public Task DisposeAsync() => _worker.StopAsync(CancellationToken.None);
 
