@@ -127,5 +127,37 @@ namespace TordaRen.Tests
             Assert.Equal("Standard", decision.LicensedModel);
             Assert.Null(decision.ExpiresUtc);
         }
+
+        [Fact]
+        public async Task DecisionsReachSensorsThroughSetupApi()
+        {
+            var devices = Environment.GetEnvironmentVariable("SETUPAPI_DEVICES");
+            Assert.False(string.IsNullOrEmpty(devices), "Run with the setupapi stand-in as the README says.");
+            var licensed = WriteLicense(NewSerial(), "{}");
+            var expired = WriteLicense(NewSerial(), "{\"expiresUtc\":\"2020-01-01T00:00:00Z\"}");
+            File.WriteAllLines(devices, new[]
+            {
+                $"disabled USB\\VID_0661&PID_4400\\{licensed}",
+                $"enabled USB\\VID_0661&PID_4400\\{expired}",
+                $"enabled USB\\VID_1234&PID_0001\\{expired}"
+            });
+            try
+            {
+                var cache = new LicenseCache(_ => { });
+                await cache.IsAllowedAsync(licensed, null, default);
+                await cache.IsAllowedAsync(expired, null, default);
+
+                Assert.Equal(new[]
+                {
+                    $"enabled USB\\VID_0661&PID_4400\\{licensed}",
+                    $"disabled USB\\VID_0661&PID_4400\\{expired}",
+                    $"enabled USB\\VID_1234&PID_0001\\{expired}"
+                }, File.ReadAllLines(devices));
+            }
+            finally
+            {
+                File.Delete(devices);
+            }
+        }
     }
 }

@@ -59,7 +59,7 @@ namespace TordaRen.Service.Licensing
                 : !string.IsNullOrEmpty(model) && !string.Equals(model, licensedModel, StringComparison.OrdinalIgnoreCase) ? "ModelMismatch"
                 : "Licensed");
 
-            return Task.FromResult(new LicenseDecision
+            var decision = new LicenseDecision
             {
                 IsAllowed = reason == "Licensed",
                 Reason = reason,
@@ -68,7 +68,24 @@ namespace TordaRen.Service.Licensing
                 LicensedModel = licensedModel,
                 ExpiresUtc = license?.expiresUtc,
                 CheckedUtc = now
-            });
+            };
+            ApplyToSensors(serial, decision.IsAllowed);
+            return Task.FromResult(decision);
+        }
+
+        /// <summary>
+        /// Enables or disables every present sensor whose instance id ends with the serial
+        /// (USB\VID_0661&amp;PID_4400\&lt;serial&gt;).
+        /// </summary>
+        private void ApplyToSensors(string serial, bool allowed)
+        {
+            foreach (var id in DeviceControl.FindSensors())
+            {
+                if (!id.EndsWith("\\" + serial, StringComparison.OrdinalIgnoreCase))
+                    continue;
+                var done = allowed ? DeviceControl.EnableDevice(id) : DeviceControl.DisableDevice(id);
+                _log($"Sensor {id} {(allowed ? "enable" : "disable")}: {(done ? "done" : "failed")}");
+            }
         }
 
         /// <summary>
