@@ -101,7 +101,10 @@ namespace TordaRen.Tests
         }
     }
 
-    public sealed class LicenseCacheTests : LicenseFilesTest
+    /// <summary>
+    /// No Worker runs here: the client alone, and LicenseCache used directly.
+    /// </summary>
+    public sealed class WithoutServiceTests : LicenseFilesTest
     {
         [Fact]
         public async Task ClientWithoutServiceGetsPipeError()
