@@ -37,7 +37,7 @@ namespace TordaRen.Tests
             return serial;
         }
 
-        public virtual void Dispose()
+        public void Dispose()
         {
             foreach (var path in _files) File.Delete(path);
         }
