@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' setupapi.dll, which only Windows has: not the real Setup API, only the six
- * functions that 002_TordaRenService/src/DeviceControl.cs imports, with its signatures and struct
+ * functions that TordaRenService/src/DeviceControl.cs imports, with its signatures and struct
  * layouts (UTF-16 strings, Win32 BOOL as a 32-bit int).
  *
  * The present devices come from the text file named by the environment variable SETUPAPI_DEVICES,
