@@ -35,7 +35,7 @@ namespace TordaRen.Service
     /// Hosted worker that runs the pipe server and the periodic license refresh side by side until
     /// the host stops.
     /// </summary>
-    public class Worker : Microsoft.Extensions.Hosting.BackgroundService
+    public class Worker : BackgroundService
     {
         private const string PipeName = "TordaRen";
 
@@ -68,13 +68,13 @@ namespace TordaRen.Service
 
             // Pipe ACL: Everyone, Authenticated Users, Administrators, LocalSystem
             _pipeSecurity = new PipeSecurity();
-            var everyone = new System.Security.Principal.SecurityIdentifier(
+            var everyone = new SecurityIdentifier(
                 WellKnownSidType.WorldSid, null);
-            var authUsers = new System.Security.Principal.SecurityIdentifier(
+            var authUsers = new SecurityIdentifier(
                 WellKnownSidType.AuthenticatedUserSid, null);
-            var admins = new System.Security.Principal.SecurityIdentifier(
+            var admins = new SecurityIdentifier(
                 WellKnownSidType.BuiltinAdministratorsSid, null);
-            var system = new System.Security.Principal.SecurityIdentifier(
+            var system = new SecurityIdentifier(
                 WellKnownSidType.LocalSystemSid, null);
 
             // Non-admin callers get read/write and CreateNewInstance but not FullControl, so they
