@@ -99,8 +99,7 @@ namespace TordaRen.Service
 
                     // Get instance ID
                     var sb = new StringBuilder(512);
-                    int required;
-                    if (SetupDiGetDeviceInstanceIdW(devs, ref data, sb, sb.Capacity, out required))
+                    if (SetupDiGetDeviceInstanceIdW(devs, ref data, sb, sb.Capacity, out _))
                     {
                         var instanceId = sb.ToString();
                         // Match VID/PID in instance ID, case-insensitive
@@ -159,8 +158,7 @@ namespace TordaRen.Service
                         break;
 
                     var sb = new StringBuilder(512);
-                    int required;
-                    if (SetupDiGetDeviceInstanceIdW(devs, ref data, sb, sb.Capacity, out required))
+                    if (SetupDiGetDeviceInstanceIdW(devs, ref data, sb, sb.Capacity, out _))
                     {
                         // Exact id comparison here, unlike the substring match in FindSensors, so
                         // callers should pass an id returned by FindSensors.
